@@ -6,14 +6,13 @@ using Facebook.Rest;
 using Facebook;
 
 /// <summary>
-/// Holds the completion handler for asynchronous photo uploads. The handler body is empty, so a
-/// finished upload leaves no trace here.
+/// Holds the completion handler for asynchronous photo uploads. The handler sets m_bComplete, so
+/// the waiting code sees a finished upload.
 /// </summary>
 class CPhotoUploadCallBack
 {
     /// <summary>
-    /// Starts false and is never assigned in this class, so it stays false after an upload
-    /// completes.
+    /// Starts false and is set by AsyncPhotoCompleted when an upload completes.
     /// </summary>
     public static bool m_bComplete = false;
 
@@ -29,6 +28,7 @@ class CPhotoUploadCallBack
 
     public static void AsyncPhotoCompleted(photo result, Object state, global::Facebook.Utility.FacebookException e)
     {
+        m_bComplete = true;
     }
 
 

@@ -6,13 +6,13 @@ using Facebook.Rest;
 using Facebook;
 
 /// <summary>
-/// Holds the completion handler for asynchronous video uploads. The result is copied into a local
-/// and then discarded, so nothing outlives the call.
+/// Holds the completion handler for asynchronous video uploads. The handler sets m_bComplete, so
+/// the waiting code sees a finished upload.
 /// </summary>
 class CVideoUploadCallBack
 {
     /// <summary>
-    /// Starts false and is never assigned in this class, so polling it never shows completion.
+    /// Starts false and is set by AsyncVideoCompleted when an upload completes.
     /// </summary>
     public static bool m_bComplete = false;
 
@@ -27,8 +27,8 @@ class CVideoUploadCallBack
      */
     public static void AsyncVideoCompleted(video result, Object state, global::Facebook.Utility.FacebookException e)
     {
-        // The local goes out of scope on return, so result, state and e are all ignored.
         video v = null;
         v = result;
+        m_bComplete = true;
     }
 }

@@ -8,59 +8,53 @@ using FlickrNet;
 
 internal partial class Module1
 {
-  [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", ExactSpelling = false, SetLastError = true)]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
+  [DllImport("win32", CallingConvention = CallingConvention.Cdecl, EntryPoint = "fk_new", ExactSpelling = false, SetLastError = true)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* @new(uint p0);
 
-  [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", ExactSpelling = false, SetLastError = true)]
+  [DllImport("win32", CallingConvention = CallingConvention.Cdecl, EntryPoint = "fk_delete", ExactSpelling = false, SetLastError = true)]
   [SuppressUnmanagedCodeSecurity]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
   public static extern unsafe void delete(void* p0);
 
   [SuppressUnmanagedCodeSecurity]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
-  [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", ExactSpelling = false, SetLastError = true)]
+  [DllImport("win32", CallingConvention = CallingConvention.Cdecl, EntryPoint = "FreeNative", ExactSpelling = false, SetLastError = true)]
   public static extern unsafe void FreeNative(void* p0);
 
-  [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", ExactSpelling = false, SetLastError = true)]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
+  [DllImport("win32", CallingConvention = CallingConvention.Cdecl, EntryPoint = "fk_wcscpy", ExactSpelling = false, SetLastError = true)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe ushort* wcscpy(ushort* p0, ushort* p1);
 
   [SuppressUnmanagedCodeSecurity]
-  [DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", ExactSpelling = false, SetLastError = true)]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
+  [DllImport("win32", CallingConvention = CallingConvention.StdCall, EntryPoint = "OutputDebugStringW", ExactSpelling = false, SetLastError = true)]
   public static extern unsafe void OutputDebugStringW(ushort* p0);
 
-  [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+  [DllImport("win32", CallingConvention = CallingConvention.Cdecl, EntryPoint = "AllocateNative", ExactSpelling = false, SetLastError = true)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* AllocateNative(uint p0);
 
-  [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", ExactSpelling = false, SetLastError = true)]
+  [DllImport("win32", CallingConvention = CallingConvention.Cdecl, EntryPoint = "fk_memset", ExactSpelling = false, SetLastError = true)]
   [SuppressUnmanagedCodeSecurity]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
   public static extern unsafe void* memset(void* p0, int p1, uint p2);
 
   [SuppressUnmanagedCodeSecurity]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
-  [DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", ExactSpelling = false, SetLastError = true)]
+  [DllImport("win32", CallingConvention = CallingConvention.StdCall, EntryPoint = "LeaveCriticalSection", ExactSpelling = false, SetLastError = true)]
   public static extern unsafe void LeaveCriticalSection(_RTL_CRITICAL_SECTION* p0);
 
   [SuppressUnmanagedCodeSecurity]
-  [DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", ExactSpelling = false, SetLastError = true)]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
+  [DllImport("win32", CallingConvention = CallingConvention.StdCall, EntryPoint = "EnterCriticalSection", ExactSpelling = false, SetLastError = true)]
   public static extern unsafe void EnterCriticalSection(_RTL_CRITICAL_SECTION* p0);
 
   [SuppressUnmanagedCodeSecurity]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
-  [DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", ExactSpelling = false, SetLastError = true)]
+  [DllImport("win32", CallingConvention = CallingConvention.StdCall, EntryPoint = "DeleteCriticalSection", ExactSpelling = false, SetLastError = true)]
   public static extern unsafe void DeleteCriticalSection(_RTL_CRITICAL_SECTION* p0);
 
-  [DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", ExactSpelling = false, SetLastError = true)]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
+  [DllImport("win32", CallingConvention = CallingConvention.StdCall, EntryPoint = "InitializeCriticalSection", ExactSpelling = false, SetLastError = true)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void InitializeCriticalSection(_RTL_CRITICAL_SECTION* p0);
+
+  [SuppressUnmanagedCodeSecurity]
+  [DllImport("win32", CallingConvention = CallingConvention.StdCall, EntryPoint = "InternetSetOptionW", ExactSpelling = false, SetLastError = true)]
+  public static extern unsafe int InternetSetOptionW(void* p0, uint p1, void* p2, uint p3);
 
   internal static unsafe CSocialCritSec* InitializeSocialLock(CSocialCritSec* lockObject)
   {
@@ -215,10 +209,10 @@ internal partial class Module1
     try
     {
       Flickr flickr = GetFlickrFromHandle(*(void**) ((byte*) engine + 60));
-      Auth auth = flickr.AuthGetToken(new string(*(char**) ((byte*) engine + 64)));
+      Auth auth = flickr.AuthGetToken(new string(*(char**) ((byte*) engine + 88)));
       flickr.ApiToken = auth.Token;
       *(ushort**) ((byte*) engine + 76) = String2wstr(auth.Token);
-      *(ushort**) ((byte*) engine + 68) = String2wstr(auth.User.UserId);
+      *(ushort**) ((byte*) engine + 96) = String2wstr(auth.User.UserId);
     }
     catch (Exception ex)
     {
@@ -279,15 +273,15 @@ internal partial class Module1
   internal static unsafe FKContact* FetchContactInfo(flickrEngine* engine, ushort* userId)
   {
     string strSrc = (string) null;
-    FKContact* ptr = (FKContact*) @new(24U);
-    memset((void*) ptr, 0, 24U);
+    FKContact* ptr = (FKContact*) @new(48U);
+    memset((void*) ptr, 0, 48U);
     try
     {
       Flickr flickr = GetFlickrFromHandle(*(void**) ((byte*) engine + 60));
       Person person = flickr.PeopleGetInfo(new string((char*) userId));
-      *(ushort**) ((byte*) ptr + 8) = String2wstr(person.BuddyIconUrl.AbsoluteUri);
-      *(ushort**) ((byte*) ptr + 20) = String2wstr(person.Location);
-      *(ushort**) ((byte*) ptr + 4) = String2wstr(person.UserName);
+      *(ushort**) ((byte*) ptr + 16) = String2wstr(person.BuddyIconUrl.AbsoluteUri);
+      *(ushort**) ((byte*) ptr + 40) = String2wstr(person.Location);
+      *(ushort**) ((byte*) ptr + 8) = String2wstr(person.UserName);
       *(ushort**) ptr = String2wstr(person.UserId);
     }
     catch (Exception ex)
@@ -473,14 +467,14 @@ internal partial class Module1
     ushort* primaryPhotoID)
   {
     string strSrc = (string) null;
-    flickrAlbum* album = (flickrAlbum*) @new(24U);
-    memset((void*) album, 0, 24U);
+    flickrAlbum* album = (flickrAlbum*) @new(40U);
+    memset((void*) album, 0, 40U);
     try
     {
       Flickr flickr = GetFlickrFromHandle(*(void**) ((byte*) engine + 60));
       Photoset photoset = flickr.PhotosetsCreate(new string((char*) szTitle), new string((char*) primaryPhotoID));
       *(ushort**) album = String2wstr(photoset.PhotosetId);
-      *(ushort**) ((byte*) album + 16) = String2wstr(photoset.Url);
+      *(ushort**) ((byte*) album + 32) = String2wstr(photoset.Url);
     }
     catch (Exception ex)
     {
@@ -681,7 +675,6 @@ internal partial class Module1
         buffer[count] = data[count];
         ++count;
       }
-      count = count - 1;
       *szSize = count;
     }
     catch (Exception ex)
@@ -810,6 +803,237 @@ internal partial class Module1
     ushort* arg3)
   {
     return true;
+  }
+
+  internal static unsafe flickrEngine* CurrentEngine = (flickrEngine*) 0;
+
+  internal static unsafe void SetEngineException(flickrEngine* engine, ushort* message)
+  {
+    if (engine == null || *(int*) ((byte*) engine + 112) == 0)
+    {
+      if (message != null)
+        FreeNative((void*) message);
+      return;
+    }
+    if (*(void**) ((byte*) engine + 104) != null)
+      FreeNative(*(void**) ((byte*) engine + 104));
+    *(ushort**) ((byte*) engine + 104) = message;
+  }
+
+  internal static unsafe void OpenExceptionTrace(flickrEngine* engine)
+  {
+    *(int*) ((byte*) engine + 112) = 1;
+  }
+
+  internal static unsafe void CloseExceptionTrace(flickrEngine* engine)
+  {
+    if (*(void**) ((byte*) engine + 104) != null)
+      FreeNative(*(void**) ((byte*) engine + 104));
+    *(void**) ((byte*) engine + 104) = null;
+    *(int*) ((byte*) engine + 112) = 0;
+  }
+
+  internal static unsafe ushort* GetLastException(flickrEngine* engine)
+  {
+    return *(ushort**) ((byte*) engine + 104);
+  }
+
+  internal static unsafe void ClearCookies()
+  {
+    InternetSetOptionW((void*) 0, 42U, (void*) 0, 0U);
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool CalculateUrl(flickrEngine* engine, ushort* url)
+  {
+    string strSrc = (string) null;
+    try
+    {
+      Flickr flickr = GetFlickrFromHandle(*(void**) ((byte*) engine + 60));
+      string frob = flickr.AuthGetFrob();
+      if (*(void**) ((byte*) engine + 88) != null)
+        FreeNative(*(void**) ((byte*) engine + 88));
+      *(ushort**) ((byte*) engine + 88) = String2wstr(frob);
+      ushort* wstr = String2wstr(flickr.AuthCalcUrl(frob, AuthLevel.Delete));
+      wcscpy(url, wstr);
+      FreeNative((void*) wstr);
+    }
+    catch (Exception ex)
+    {
+      Exception exception = ex;
+      if (exception != null)
+      {
+        strSrc = strSrc + exception.ToString();
+        ushort* wstr = String2wstr(strSrc);
+        if (wstr != null)
+        {
+          OutputDebugStringW(wstr);
+          FreeNative((void*) wstr);
+        }
+      }
+      if (exception != null)
+        SetEngineException(CurrentEngine, String2wstr(exception.Message));
+      return false;
+    }
+    return true;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool InitializeAuth(flickrEngine* engine, ushort* token)
+  {
+    string strSrc = (string) null;
+    try
+    {
+      Flickr flickr = GetFlickrFromHandle(*(void**) ((byte*) engine + 60));
+      Auth auth = flickr.AuthCheckToken(new string((char*) token));
+      flickr.ApiToken = auth.Token;
+      *(ushort**) ((byte*) engine + 76) = String2wstr(auth.Token);
+      *(ushort**) ((byte*) engine + 96) = String2wstr(auth.User.UserId);
+    }
+    catch (Exception ex)
+    {
+      Exception exception = ex;
+      if (exception != null)
+      {
+        strSrc = strSrc + exception.ToString();
+        ushort* wstr = String2wstr(strSrc);
+        if (wstr != null)
+        {
+          OutputDebugStringW(wstr);
+          FreeNative((void*) wstr);
+        }
+      }
+      if (exception != null)
+        SetEngineException(CurrentEngine, String2wstr(exception.Message));
+      return false;
+    }
+    return true;
+  }
+
+  internal static unsafe FKContact* GetOwnerContact(flickrEngine* engine, [MarshalAs(UnmanagedType.U1)] bool bForce)
+  {
+    string strSrc = (string) null;
+    try
+    {
+      if (bForce || *(void**) ((byte*) engine + 96) == null)
+      {
+        Flickr flickr = GetFlickrFromHandle(*(void**) ((byte*) engine + 60));
+        Auth auth = flickr.AuthCheckToken(new string((char*) GetAuthToken(engine)));
+        if (*(void**) ((byte*) engine + 96) != null)
+          FreeNative(*(void**) ((byte*) engine + 96));
+        *(ushort**) ((byte*) engine + 96) = String2wstr(auth.User.UserId);
+      }
+    }
+    catch (Exception ex)
+    {
+      Exception exception = ex;
+      if (exception != null)
+      {
+        strSrc = strSrc + exception.ToString();
+        ushort* wstr = String2wstr(strSrc);
+        if (wstr != null)
+        {
+          OutputDebugStringW(wstr);
+          FreeNative((void*) wstr);
+        }
+      }
+      if (exception != null)
+        SetEngineException(CurrentEngine, String2wstr(exception.Message));
+      return (FKContact*) 0;
+    }
+    return FetchContactInfo(engine, *(ushort**) ((byte*) engine + 96));
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool DeletePhoto(flickrEngine* engine, ushort* photoId)
+  {
+    string strSrc = (string) null;
+    try
+    {
+      Flickr flickr = GetFlickrFromHandle(*(void**) ((byte*) engine + 60));
+      flickr.PhotosDelete(new string((char*) photoId));
+    }
+    catch (Exception ex)
+    {
+      Exception exception = ex;
+      if (exception != null)
+      {
+        strSrc = strSrc + exception.ToString();
+        ushort* wstr = String2wstr(strSrc);
+        if (wstr != null)
+        {
+          OutputDebugStringW(wstr);
+          FreeNative((void*) wstr);
+        }
+      }
+      if (exception != null)
+        SetEngineException(CurrentEngine, String2wstr(exception.Message));
+      return false;
+    }
+    return true;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool GetPhotoUploadTimeAndFavorite(
+    flickrEngine* engine,
+    long* time,
+    bool* favourite,
+    ushort* photoId)
+  {
+    string strSrc = (string) null;
+    try
+    {
+      Flickr flickr = GetFlickrFromHandle(*(void**) ((byte*) engine + 60));
+      PhotoInfo info = flickr.PhotosGetInfo(new string((char*) photoId));
+      *time = new DateTimeOffset(info.DateUploaded).ToUnixTimeSeconds();
+      *favourite = info.IsFavorite;
+    }
+    catch (Exception ex)
+    {
+      Exception exception = ex;
+      if (exception != null)
+      {
+        strSrc = strSrc + exception.ToString();
+        ushort* wstr = String2wstr(strSrc);
+        if (wstr != null)
+        {
+          OutputDebugStringW(wstr);
+          FreeNative((void*) wstr);
+        }
+      }
+      if (exception != null)
+        SetEngineException(CurrentEngine, String2wstr(exception.Message));
+      return false;
+    }
+    return true;
+  }
+
+  internal static unsafe void* FKCreate(ushort* apiKey, ushort* secret)
+  {
+    flickrEngine* engine = (flickrEngine*) @new(120U);
+    memset((void*) engine, 0, 120U);
+    Flickr flickr = new Flickr(new string((char*) apiKey), new string((char*) secret));
+    *(void**) ((byte*) engine + 60) = GCHandle.ToIntPtr(GCHandle.Alloc(flickr)).ToPointer();
+    CurrentEngine = engine;
+    return (void*) engine;
+  }
+
+  internal static unsafe void FKRelease(void* hFlickr)
+  {
+    flickrEngine* engine = (flickrEngine*) hFlickr;
+    if (engine == null)
+      return;
+    ReleaseFlickrHandle(engine);
+    CloseExceptionTrace(engine);
+    if (*(void**) ((byte*) engine + 76) != null)
+      FreeNative(*(void**) ((byte*) engine + 76));
+    if (*(void**) ((byte*) engine + 88) != null)
+      FreeNative(*(void**) ((byte*) engine + 88));
+    if (*(void**) ((byte*) engine + 96) != null)
+      FreeNative(*(void**) ((byte*) engine + 96));
+    if (CurrentEngine == engine)
+      CurrentEngine = (flickrEngine*) 0;
+    delete((void*) engine);
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
@@ -1017,18 +1241,18 @@ internal partial class Module1
     if (*(void**) pContact != null)
       delete(*(void**) pContact);
     *(void**) pContact = null;
-    if (*(void**) ((byte*) pContact + 4) != null)
-      delete(*(void**) ((byte*) pContact + 4));
-    *(void**) ((byte*) pContact + 4) = null;
     if (*(void**) ((byte*) pContact + 8) != null)
       delete(*(void**) ((byte*) pContact + 8));
     *(void**) ((byte*) pContact + 8) = null;
-    if (*(void**) ((byte*) pContact + 12) != null)
-      delete(*(void**) ((byte*) pContact + 12));
-    *(void**) ((byte*) pContact + 12) = null;
-    if (*(void**) ((byte*) pContact + 20) != null)
-      delete(*(void**) ((byte*) pContact + 20));
-    *(void**) ((byte*) pContact + 20) = null;
+    if (*(void**) ((byte*) pContact + 16) != null)
+      delete(*(void**) ((byte*) pContact + 16));
+    *(void**) ((byte*) pContact + 16) = null;
+    if (*(void**) ((byte*) pContact + 24) != null)
+      delete(*(void**) ((byte*) pContact + 24));
+    *(void**) ((byte*) pContact + 24) = null;
+    if (*(void**) ((byte*) pContact + 40) != null)
+      delete(*(void**) ((byte*) pContact + 40));
+    *(void**) ((byte*) pContact + 40) = null;
     delete((void*) pContact);
   }
 
@@ -1039,18 +1263,18 @@ internal partial class Module1
     if (*(void**) pAlbum != null)
       delete(*(void**) pAlbum);
     *(void**) pAlbum = null;
-    if (*(void**) ((byte*) pAlbum + 4) != null)
-      delete(*(void**) ((byte*) pAlbum + 4));
-    *(void**) ((byte*) pAlbum + 4) = null;
     if (*(void**) ((byte*) pAlbum + 8) != null)
       delete(*(void**) ((byte*) pAlbum + 8));
     *(void**) ((byte*) pAlbum + 8) = null;
-    if (*(void**) ((byte*) pAlbum + 12) != null)
-      delete(*(void**) ((byte*) pAlbum + 12));
-    *(void**) ((byte*) pAlbum + 12) = null;
     if (*(void**) ((byte*) pAlbum + 16) != null)
       delete(*(void**) ((byte*) pAlbum + 16));
     *(void**) ((byte*) pAlbum + 16) = null;
+    if (*(void**) ((byte*) pAlbum + 24) != null)
+      delete(*(void**) ((byte*) pAlbum + 24));
+    *(void**) ((byte*) pAlbum + 24) = null;
+    if (*(void**) ((byte*) pAlbum + 32) != null)
+      delete(*(void**) ((byte*) pAlbum + 32));
+    *(void**) ((byte*) pAlbum + 32) = null;
     delete((void*) pAlbum);
   }
 
