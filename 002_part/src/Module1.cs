@@ -666,7 +666,7 @@ internal partial class Module1
     *szSize = 0;
     try
     {
-      WebClient webClient = new WebClient();
+      using WebClient webClient = new WebClient();
       byte[] data = webClient.DownloadData(new string((char*) szUrl));
       buffer = (byte*) AllocateNative((uint) data.Length);
       int count = 0;
@@ -706,7 +706,7 @@ internal partial class Module1
     bool flag = true;
     try
     {
-      WebClient webClient = new WebClient();
+      using WebClient webClient = new WebClient();
       webClient.DownloadFile(new string((char*) szUrl), new string((char*) szLocalPath));
     }
     catch (Exception ex)
