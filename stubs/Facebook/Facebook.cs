@@ -1,4 +1,4 @@
-// Stand-in for the Facebook toolkit's types that the upload handlers in 001_part/src use.
+// Stand-in for the Facebook toolkit's types that the upload handlers use.
 namespace Facebook.Schema
 {
   public class photo { }
