@@ -93,33 +93,32 @@ internal partial class Module1
   {
     if (strSrc == null)
       return (ushort*) 0;
-    uint num1 = (uint) (strSrc.Length + 1);
-    uint num2 = num1 <= int.MaxValue ? num1 * 2U : uint.MaxValue;
-    ushort* numPtr = (ushort*) AllocateNative(num2);
+    uint charCount = (uint) (strSrc.Length + 1);
+    uint byteCount = charCount <= int.MaxValue ? charCount * 2U : uint.MaxValue;
+    ushort* wstr = (ushort*) AllocateNative(byteCount);
     int index = 0;
     while (index < strSrc.Length)
     {
-      numPtr[index] = strSrc[index];
+      wstr[index] = strSrc[index];
       ++index;
     }
-    numPtr[index] = 0;
-    return numPtr;
+    wstr[index] = 0;
+    return wstr;
   }
 
   internal static XmlNodeList GetDataListFromXml(
     ref XmlDocument doc,
-    ref XmlNamespaceManager nsgr,
+    ref XmlNamespaceManager nsmgr,
     string xml,
     string nodeName)
   {
-    XmlNode node = (XmlNode) null;
     doc = new XmlDocument();
     doc.XmlResolver = null;
     doc.LoadXml(xml);
-    node = doc.DocumentElement;
-    nsgr = new XmlNamespaceManager(doc.NameTable);
-    nsgr.AddNamespace("ns", node.NamespaceURI);
-    return node.SelectNodes(string.Format("ns:{0}", (object) nodeName), nsgr);
+    XmlNode node = doc.DocumentElement;
+    nsmgr = new XmlNamespaceManager(doc.NameTable);
+    nsmgr.AddNamespace("ns", node.NamespaceURI);
+    return node.SelectNodes(string.Format("ns:{0}", nodeName), nsmgr);
   }
 
   internal static unsafe string DeserializeData(
@@ -127,22 +126,22 @@ internal partial class Module1
     XmlNamespaceManager nsmgr,
     string paramStr)
   {
-    string str2 = (string) null;
-    string str3 = "";
+    string strSrc = (string) null;
+    string value = "";
     try
     {
-      string xpath = string.Format("ns:{0}", (object) paramStr);
+      string xpath = string.Format("ns:{0}", paramStr);
       XmlNode xmlNode = node.SelectSingleNode(xpath, nsmgr);
       if (xmlNode != null)
-        str3 = xmlNode.InnerText;
+        value = xmlNode.InnerText;
     }
     catch (Exception ex)
     {
       Exception exception = ex;
       if (exception != null)
       {
-        str2 += exception.ToString();
-        ushort* wstr = String2wstr(str2);
+        strSrc += exception.ToString();
+        ushort* wstr = String2wstr(strSrc);
         if (wstr != null)
         {
           OutputDebugStringW(wstr);
@@ -150,7 +149,7 @@ internal partial class Module1
         }
       }
     }
-    return str3;
+    return value;
   }
 
   internal static unsafe ushort* GetAuthToken(flickrEngine* engine)
@@ -160,27 +159,27 @@ internal partial class Module1
 
   internal static unsafe string GetBestThumbUrl(Flickr flickr, string photoid)
   {
-    string str = string.Empty;
-    if ((object) flickr == null || photoid == null)
-      return str;
+    string thumbUrl = string.Empty;
+    if (flickr == null || photoid == null)
+      return thumbUrl;
     try
     {
       Sizes sizes = flickr.PhotosGetSizes(photoid);
       Size smallSize = (Size) null;
-      foreach (Size size1 in sizes.SizeCollection)
+      foreach (Size size in sizes.SizeCollection)
       {
-        if (size1.Label.ToLower().Contains("small"))
-          smallSize = size1;
+        if (size.Label.ToLower().Contains("small"))
+          smallSize = size;
       }
       if (smallSize != null)
-        str = smallSize.Source;
+        thumbUrl = smallSize.Source;
     }
     catch (Exception ex)
     {
       Exception exception = ex;
       if (exception != null)
       {
-        string strSrc = (string) null + exception.ToString();
+        string strSrc = exception.ToString();
         ushort* wstr = String2wstr(strSrc);
         if (wstr != null)
         {
@@ -190,9 +189,9 @@ internal partial class Module1
       }
       if (exception != null)
         SetEngineException(CurrentEngine, String2wstr(exception.Message));
-      str = string.Empty;
+      thumbUrl = string.Empty;
     }
-    return str;
+    return thumbUrl;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
