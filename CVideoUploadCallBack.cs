@@ -27,8 +27,6 @@ class CVideoUploadCallBack
      */
     public static void AsyncVideoCompleted(video result, Object state, global::Facebook.Utility.FacebookException e)
     {
-        video v = null;
-        v = result;
         m_bComplete = true;
     }
 }
