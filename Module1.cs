@@ -124,13 +124,13 @@ internal partial class Module1
   internal static unsafe string DeserializeData(
     XmlNode node,
     XmlNamespaceManager nsmgr,
-    string paramStr)
+    string nodeName)
   {
     string strSrc = (string) null;
     string value = "";
     try
     {
-      string xpath = string.Format("ns:{0}", paramStr);
+      string xpath = string.Format("ns:{0}", nodeName);
       XmlNode xmlNode = node.SelectSingleNode(xpath, nsmgr);
       if (xmlNode != null)
         value = xmlNode.InnerText;
@@ -165,7 +165,7 @@ internal partial class Module1
     try
     {
       Sizes sizes = flickr.PhotosGetSizes(photoid);
-      Size smallSize = (Size) null;
+      Size smallSize = null;
       foreach (Size size in sizes.SizeCollection)
       {
         if (size.Label.ToLower().Contains("small"))
@@ -333,11 +333,11 @@ internal partial class Module1
     try
     {
       Sizes sizes = flickr.PhotosGetSizes(new string((char*) pszPhotoID));
-      Size thumbnail = (Size) null;
-      Size small = (Size) null;
-      Size medium = (Size) null;
-      Size large = (Size) null;
-      Size original = (Size) null;
+      Size thumbnail = null;
+      Size small = null;
+      Size medium = null;
+      Size large = null;
+      Size original = null;
       Size[] sizeCollection = sizes.SizeCollection;
       int index = 0;
       while (index < sizeCollection.Length)
